@@ -131,7 +131,7 @@ namespace GalrorenPlusSvc
 
 									OidCollection oids;
 									oids = new OidCollection();
-									oids.Add(new Oid("Server Authentication"));
+									oids.Add(new Oid("1.3.6.1.5.5.7.3.1", "Server Authentication"));
 									csr.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(oids, false));
 
 									csr.CertificateExtensions.Add(X509AuthorityKeyIdentifierExtension.CreateFromCertificate(rootCert, true, false));
@@ -261,6 +261,7 @@ namespace GalrorenPlusSvc
 							List<KeyValuePair<string, IEnumerable<string>>> respHeaders = remoteResp.Headers
 								.Concat(remoteResp.Content.Headers)
 								.WhereIf(contentLength.HasValue, s => !skipHeaders.Contains(s.Key))
+								.Where(s => s.Key != "Transfer-Encoding") // the body goes out de-chunked
 								.ToList();
 
 							foreach (KeyValuePair<string, IEnumerable<string>> header in respHeaders)
