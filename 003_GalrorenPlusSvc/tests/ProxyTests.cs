@@ -92,7 +92,7 @@ public class ProxyTests : IClassFixture<Service>
 		Assert.Equal("*", options.Headers.GetValues("Access-Control-Allow-Methods").Single());
 
 		await Assert.ThrowsAsync<HttpRequestException>(() => direct.GetAsync("http://127.0.0.1:13444/unknown"));
-		Assert.Contains("NotSupportedException: /unknown", await service.ErrorsLog("/unknown"));
+		Assert.NotEmpty(await service.Logged("errors.log", "NotSupportedException: /unknown"));
 	}
 
 	[Fact]
@@ -152,11 +152,7 @@ public class ProxyTests : IClassFixture<Service>
 			await Get(client, "https://localhost/echo?log=1");
 		}
 
-		// A client's file is written when its connection closes.
-		string[] rows = null;
-		for (int i = 0; i < 50 && rows == null; i++, await Task.Delay(200))
-			rows = Directory.GetFiles(service.LogFolder, "*.csv", SearchOption.AllDirectories).Select(File.ReadAllLines).FirstOrDefault(lines => lines.Any(line => line.Contains("/echo?log=1")));
-
+		string[] rows = await service.Logged("*.csv", "/echo?log=1");
 		Assert.Equal("Time,Host,Path,Total,Exception,Read,People,Mask,Save", rows[0]);
 		string[] picture = rows.Single(row => row.Contains("/people.png")).Split(',');
 		Assert.Equal("localhost", picture[1]);
@@ -182,7 +178,7 @@ public class ProxyTests : IClassFixture<Service>
 		await tls.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = "localhost", ApplicationProtocols = new() { SslApplicationProtocol.Http11 } });
 		await tls.WriteAsync(Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: localhost\r\n\r\n"));
 		Assert.Equal(0, await tls.ReadAsync(new byte[100]));
-		Assert.Contains("HTTP/1.1 only expected for websockets.", await service.ErrorsLog("HTTP/1.1 only"));
+		Assert.NotEmpty(await service.Logged("errors.log", "HTTP/1.1 only expected for websockets."));
 	}
 
 	[Fact]

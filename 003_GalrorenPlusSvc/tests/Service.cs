@@ -149,13 +149,16 @@ public sealed class Service : IAsyncLifetime
 	}
 
 	/// <summary>
-	/// The errors logged, once they hold the text: Proxy closes a connection before it logs its error.
+	/// The lines of the first log file of that name that holds the text, waiting for it: Proxy closes a
+	/// connection before it logs its error or writes its client's CSV. None when it never comes.
 	/// </summary>
-	public async Task<string> ErrorsLog(string awaited)
+	public async Task<string[]> Logged(string file, string awaited)
 	{
-		string log = "";
-		for (int i = 0; i < 50 && !log.Contains(awaited); i++, await Task.Delay(100))
-			log = string.Concat(Directory.GetFiles(LogFolder, "errors.log", SearchOption.AllDirectories).Select(File.ReadAllText));
-		return log;
+		for (int i = 0; ; i++, await Task.Delay(100))
+		{
+			string[] lines = Directory.GetFiles(LogFolder, file, SearchOption.AllDirectories).Select(File.ReadAllLines).FirstOrDefault(all => all.Any(line => line.Contains(awaited)));
+			if (lines != null || i == 100)
+				return lines ?? Array.Empty<string>();
+		}
 	}
 }
