@@ -115,6 +115,7 @@ namespace GalrorenPlusSvc
 						{
 							Match m = Regex.Match(hmReq.Host, @"^([\w-\.]+?)(?::(\d+))?$");
 							string host = m.Groups[1].Value;
+							int port = hmReq.Port ?? 443;
 
 							await tcpStream.WriteASCIIAsync("HTTP/1.1 200 OK\r\n\r\n");
 
@@ -175,9 +176,8 @@ namespace GalrorenPlusSvc
 										streams.ReadableStream,
 										streams.WriteableStream);
 
-									stoppingToken.Register(() => http2Connection.CloseNow());
-
-									await http2Connection.Done;
+									using (stoppingToken.Register(() => http2Connection.CloseNow()))
+										await http2Connection.Done;
 								}
 								else
 								{
@@ -185,7 +185,7 @@ namespace GalrorenPlusSvc
 									if (hmReq.Upgrade != "websocket")
 										throw new Exception("HTTP/1.1 only expected for websockets.");
 
-									TcpClient remoteTcpClient = new TcpClient(host, 443);
+									TcpClient remoteTcpClient = new TcpClient(host, port);
 									using (SslStream remoteSSL = new SslStream(remoteTcpClient.GetStream()))
 									{
 										await remoteSSL.AuthenticateAsClientAsync(host);
@@ -229,7 +229,7 @@ namespace GalrorenPlusSvc
 							if (hmReq.HTTPS)
 								throw new Exception("HTTPS without CONNECT");
 
-							HttpRequestMessage remoteReq = new HttpRequestMessage(new HttpMethod(hmReq.Method), new Uri(new Uri("http://" + hmReq.Host), hmReq.Path));
+							HttpRequestMessage remoteReq = new HttpRequestMessage(new HttpMethod(hmReq.Method), new Uri(new Uri("http://" + hmReq.Host + ":" + (hmReq.Port ?? 80)), hmReq.Path));
 							if (hmReq.Body != null) remoteReq.Content = new ByteArrayContent(hmReq.Body);
 
 							await GetResponse
@@ -285,7 +285,8 @@ namespace GalrorenPlusSvc
 				catch (Exception e)
 				{
 					if (errorsLogFile != null)
-						File.AppendAllText(errorsLogFile, $"Client ID: {clientID}: {e}");
+						lock (errorsLogFile)
+							File.AppendAllText(errorsLogFile, $"Client ID: {clientID}: {e}");
 				}
 			}
 			finally
@@ -293,8 +294,9 @@ namespace GalrorenPlusSvc
 				client.Dispose();
 
 				if (logFolder != null)
-					using (StreamWriter sw = File.CreateText(Path.Combine(logFolder, clientID.ToString() + ".csv")))
-						CsvWriter.Write(sw, LogRow.Headers, logRows.Select(s => s.ToArray()), ',', false);
+					lock (logRows)
+						using (StreamWriter sw = File.CreateText(Path.Combine(logFolder, clientID.ToString() + ".csv")))
+							CsvWriter.Write(sw, LogRow.Headers, logRows.Select(s => s.ToArray()), ',', false);
 			}
 
 			async Task ProcessHTTP2Stream(IStream stream)
@@ -441,7 +443,7 @@ namespace GalrorenPlusSvc
 					}
 				}
 
-				HttpResponseMessage remoteResp = await hc.SendAsync(remoteReq, HttpCompletionOption.ResponseHeadersRead);
+				using HttpResponseMessage remoteResp = await hc.SendAsync(remoteReq, HttpCompletionOption.ResponseHeadersRead);
 				MediaTypeHeaderValue contentType = remoteResp.Content.Headers.ContentType;
 				string mediaType = contentType?.MediaType;
 				bool allow = galrorenHeader == "Allow";
@@ -669,7 +671,10 @@ namespace GalrorenPlusSvc
 				int i = ret.Host.IndexOf(':');
 
 				if (i > -1)
+				{
+					ret.Port = int.Parse(ret.Host.Substring(i + 1));
 					ret.Host = ret.Host.Substring(0, i);
+				}
 			}
 
 			async Task<string> ReadHeaderLine()
@@ -716,6 +721,7 @@ namespace GalrorenPlusSvc
 			public List<ValueTuple<string, string>> Headers = new List<ValueTuple<string, string>>();
 			public byte[] Body;
 			public string Host;
+			public int? Port;
 			public string Upgrade;
 			public ContentType ContentType;
 			public bool HTTPS;

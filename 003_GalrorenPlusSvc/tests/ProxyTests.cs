@@ -70,7 +70,7 @@ public class ProxyTests : IClassFixture<Service>
 		HttpResponseMessage response = await client.SendAsync(get);
 		Assert.Equal(client.DefaultRequestVersion, response.Version);
 		Assert.Equal(HttpStatusCode.Accepted, response.StatusCode);
-		Assert.Equal("yes", response.Headers.GetValues("X-Origin").Single());
+		Assert.Equal(new Uri(url).Port.ToString(), response.Headers.GetValues("X-Origin").Single());
 		Assert.Equal("GET /echo?x=1 a ", await response.Content.ReadAsStringAsync());
 
 		response = await client.PostAsync(url + "/form?y=2", new StringContent("a body"));
@@ -100,6 +100,7 @@ public class ProxyTests : IClassFixture<Service>
 	{
 		using HttpClient client = Proxied(HttpVersion.Version11);
 		await AssertForwarded(client, "http://localhost");
+		await AssertForwarded(client, "http://localhost:8080");
 	}
 
 	[Fact]

@@ -18,8 +18,8 @@ using Xunit;
 
 /// <summary>
 /// What a user does: runs the setup, then starts the service with a log folder. The origins that the
-/// proxy forwards to are this machine's localhost:80 and localhost:443, with a certificate signed by
-/// the setup's root.
+/// proxy forwards to are this machine's localhost:80, localhost:8080 and localhost:443, with a
+/// certificate signed by the setup's root.
 /// </summary>
 public sealed class Service : IAsyncLifetime
 {
@@ -75,6 +75,7 @@ public sealed class Service : IAsyncLifetime
 		builder.WebHost.ConfigureKestrel(kestrel =>
 		{
 			kestrel.ListenLocalhost(80);
+			kestrel.ListenLocalhost(8080);
 			kestrel.ListenLocalhost(443, listen => listen.UseHttps(cert));
 		});
 		origin = builder.Build();
@@ -120,7 +121,8 @@ public sealed class Service : IAsyncLifetime
 	}
 
 	/// <summary>
-	/// The origin: a file by its path, a WebSocket echo, or else the request echoed with status 202.
+	/// The origin: a file by its path, a WebSocket echo, or else the request echoed with status 202 and
+	/// its port in X-Origin.
 	/// </summary>
 	static async Task Answer(HttpContext context)
 	{
@@ -142,7 +144,7 @@ public sealed class Service : IAsyncLifetime
 		else
 		{
 			context.Response.StatusCode = 202;
-			context.Response.Headers["X-Origin"] = "yes";
+			context.Response.Headers["X-Origin"] = context.Connection.LocalPort.ToString();
 			string body = await new StreamReader(request.Body).ReadToEndAsync();
 			await context.Response.WriteAsync($"{request.Method} {request.Path}{request.QueryString} {request.Headers["X-Test"]} {body}");
 		}
