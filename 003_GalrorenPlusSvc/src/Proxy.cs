@@ -130,8 +130,7 @@ namespace GalrorenPlusSvc
 									csr.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, true));
 									csr.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature, true));
 
-									OidCollection oids;
-									oids = new OidCollection();
+									OidCollection oids = new OidCollection();
 									oids.Add(new Oid("1.3.6.1.5.5.7.3.1", "Server Authentication"));
 									csr.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(oids, false));
 
@@ -342,7 +341,7 @@ namespace GalrorenPlusSvc
 					await GetResponse
 					(
 						remoteReq,
-						headers.Select(s => new ValueTuple<string, string>(s.Name, s.Value)),
+						headers.Select(s => (s.Name, s.Value)),
 						logRow,
 						async (remoteResp, remoteRespBytes, contentType) =>
 						{
@@ -555,20 +554,20 @@ namespace GalrorenPlusSvc
 			public async Task<byte[]> ReadExactly(int count)
 			{
 				MemoryStream data = new MemoryStream();
-				int rem = 0;
+				int fromBuffer = 0;
 
 				if (this.buffRem > 0)
 				{
-					rem = Math.Min(buffRem, count);
-					data.Write(this.buff, this.buffIX, rem);
-					this.buffIX += rem;
+					fromBuffer = Math.Min(buffRem, count);
+					data.Write(this.buff, this.buffIX, fromBuffer);
+					this.buffIX += fromBuffer;
 				}
 
-				int rem2 = count - rem;
+				int remaining = count - fromBuffer;
 
-				while (rem2 > 0)
+				while (remaining > 0)
 				{
-					int read = await this.stream.ReadAsync(this.buff, 0, Math.Min(this.buff.Length, rem2));
+					int read = await this.stream.ReadAsync(this.buff, 0, Math.Min(this.buff.Length, remaining));
 
 					this.buffSize = 0;
 					this.buffIX = 0;
@@ -577,7 +576,7 @@ namespace GalrorenPlusSvc
 						throw new EndOfStreamException();
 
 					data.Write(this.buff, 0, read);
-					rem2 -= read;
+					remaining -= read;
 				}
 
 				return data.ToArray();
@@ -590,15 +589,15 @@ namespace GalrorenPlusSvc
 
 			int? contentLength = null;
 
-			string buff = await ReadHeaderLine();
+			string line = await ReadHeaderLine();
 			HttpMessage ret = new HttpMessage();
 
 			if (isResponse)
 			{
-				Match m = Regex.Match(buff, @"^HTTP/([\d\.]+) (\d+) ([\w -]*)$");
+				Match m = Regex.Match(line, @"^HTTP/([\d\.]+) (\d+) ([\w -]*)$");
 
 				if (!m.Success)
-					throw new Exception("Unexpected line: " + buff);
+					throw new Exception("Unexpected line: " + line);
 
 				ret.StatusCode = int.Parse(m.Groups[2].Value);
 				ret.Version = m.Groups[1].Value;
@@ -606,7 +605,7 @@ namespace GalrorenPlusSvc
 			}
 			else
 			{
-				Match m = Regex.Match(buff, @"^(\w+) (.+) HTTP/([\d\.]+)$");
+				Match m = Regex.Match(line, @"^(\w+) (.+) HTTP/([\d\.]+)$");
 
 				ret.Method = m.Groups[1].Value;
 				ret.Path = m.Groups[2].Value;
@@ -615,23 +614,23 @@ namespace GalrorenPlusSvc
 
 			while (true)
 			{
-				buff = await ReadHeaderLine();
+				line = await ReadHeaderLine();
 
-				if (buff == null)
+				if (line == null)
 					throw new Exception("EOS reached while reading headers");
 
-				if (buff == "")
+				if (line == "")
 					break;
 
-				Match m = Regex.Match(buff, @"^([\w-]+?):\s*(.*?)\s*$");
+				Match m = Regex.Match(line, @"^([\w-]+?):\s*(.*?)\s*$");
 
 				if (!m.Success)
-					throw new Exception("Unexpected line: " + buff);
+					throw new Exception("Unexpected line: " + line);
 
 				string key = m.Groups[1].Value.ToLower();
 				string val = m.Groups[2].Value;
 
-				ret.Headers.Add(new ValueTuple<string, string>(key, val));
+				ret.Headers.Add((key, val));
 
 				switch (key)
 				{
