@@ -16,7 +16,7 @@ namespace IxneVio
     [DesignerCategory("")]
     class MainForm : Form
 	{
-        const string installPath = @"https://aka.ms/dotnet/8.0/windowsdesktop-runtime-win-x64.exe";
+        const string installUrl = @"https://aka.ms/dotnet/8.0/windowsdesktop-runtime-win-x64.exe";
 
         public MainForm()
         {
@@ -42,7 +42,7 @@ namespace IxneVio
             try
             {
                 var http = new HttpClient();
-                var bytes = await http.GetByteArrayAsync(installPath);
+                var bytes = await http.GetByteArrayAsync(installUrl);
                 var dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
                 Directory.CreateDirectory(dir);
                 var path = Path.Combine(dir, "windowsdesktop-runtime-8.0.exe");
