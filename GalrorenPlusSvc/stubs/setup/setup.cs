@@ -2,7 +2,7 @@
 // signs host certificates with (ECDSA P-256, a CA, valid 20 years), trusts it for .NET (CurrentUser
 // Root), writes its PEM for curl, and puts it with its key into the stand-in LocalMachine Root store
 // and its thumbprint into the stand-in registry, under the folder that GALRORENPLUS_STUBS names
-// (~/.galrorenplus when unset). Run: dotnet run 003_GalrorenPlusSvc/stubs/setup/setup.cs
+// (~/.galrorenplus when unset). Run: dotnet run GalrorenPlusSvc/stubs/setup/setup.cs
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
